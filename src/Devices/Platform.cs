@@ -197,8 +197,9 @@ namespace SOLNOTEC.Devices
 					// gives 20. DPS0 or DPSx falls through.
 					if (word.StartsWith("DPS", StringComparison.OrdinalIgnoreCase) && int.TryParse(word.Substring(3), out dp) && dp > 0)
 						{ device.controlDp = dp; continue; }
-					if (word.Equals("Words", StringComparison.OrdinalIgnoreCase) || word == "Type")
-						{ device.words = word.Substring(6).ToLowerInvariant(); continue; }
+					// Words=<kind> or Type=<kind> sets the state words; the bare words join the name.
+					if (word.StartsWith("Words=", StringComparison.OrdinalIgnoreCase) || word.StartsWith("Type="))
+						{ device.words = word.Substring(word.IndexOf('=') + 1).ToLowerInvariant(); continue; }
 					words.Add(word); // A genuine part of the device's own name.
 				}
 				device.name = string.Join(" ", words);

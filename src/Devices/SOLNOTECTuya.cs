@@ -353,7 +353,7 @@ namespace SOLNOTEC.Devices
 					var name					= chan.info.name.Length > 0 ? chan.info.name : "Tuya " + deviceSuffix(chan.info.id);
 					// The send delegate reads chan.connection each time it is called, so a
 					// replaced session is used automatically.
-					chan.cover					= new TuyaCover(chan.info.id, name, chan.info.address, chan.info.controlDp, d => chan.connection.send(d));
+					chan.cover					= new TuyaCover(chan.info.id, name, chan.info.address, chan.info.controlDp, d => chan.connection.control(d));
 					chan.cover.reversed			= reversed;
 					chan.cover.setWords(chan.info.words);
 					chan.cover.onConsole		= onConsole;

@@ -469,7 +469,7 @@ namespace SOLNOTEC.Devices
             {
                 bytes = protocol.encode(9, ++sequence, ((new JObject { { "gwId", deviceId }, { "devId", deviceId } })).ToString(Formatting.None));
             }
-            link.Tx(bytes);   // Error (closed socket) walks into Disconnect
+            link.TxSend(bytes);   // Error (closed socket) walks into Disconnect
         }
 
         /// <summary>Tear this link down and schedule the reconnect after the given seconds. Superseded
