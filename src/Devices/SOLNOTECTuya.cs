@@ -319,7 +319,7 @@ namespace SOLNOTEC.Devices
 				}
 
 				onConsole?.Invoke("Link() device " + devId + " broadcasting from " + ip + " product=" + product + ".");
-				chan.connection.Link(ip, product);
+				chan.connection.Link(ip, (string)obj["version"]);
 			}
 			catch (Exception ex)
 			{
