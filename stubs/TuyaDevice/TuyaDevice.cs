@@ -223,9 +223,9 @@ namespace TuyaStandIn
 			return command == 3 || command == 4 || command == 5 || s.sessionKey == null ? localKey : s.sessionKey;
 		}
 
+		// Yields one frame at a time, so a session key agreed by one frame opens the next.
 		private IEnumerable<(int, uint, byte[])> readFrames(Session s)
 		{
-			var found = new List<(int, uint, byte[])>();
 			var marker = version == "3.5" ? 0x00006699u : 0x000055AAu;
 			while (true)
 			{
@@ -246,9 +246,8 @@ namespace TuyaStandIn
 				var plain = open(s, frame, length, command);
 				if (plain == null) continue;	// Another version or another key
 				var skip = plain.Length >= 15 && Encoding.ASCII.GetString(plain, 0, 3) == version ? 15 : 0;
-				found.Add((command, read32(frame, version == "3.5" ? 6 : 4), plain.Skip(skip).ToArray()));
+				yield return (command, read32(frame, version == "3.5" ? 6 : 4), plain.Skip(skip).ToArray());
 			}
-			return found;
 		}
 
 		// The plain payload of one frame, or null when it does not check.

@@ -5,7 +5,7 @@ using System.Collections.Generic;
 using SOLNOTEC.License;
 using Xunit;
 
-namespace SOLNOTECTuya.Tests
+namespace SOLNOTEC.Tests
 {
 	public class DebugSwitchTests
 	{

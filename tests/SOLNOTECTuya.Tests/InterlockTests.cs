@@ -5,7 +5,7 @@ using SOLNOTEC.BaseClass;
 using SOLNOTEC.SDK.Device;
 using Xunit;
 
-namespace SOLNOTECTuya.Tests
+namespace SOLNOTEC.Tests
 {
 	public class InterlockTests
 	{

@@ -5,7 +5,7 @@ using System.Collections.Generic;
 using SOLNOTEC.Devices;
 using Xunit;
 
-namespace SOLNOTECTuya.Tests
+namespace SOLNOTEC.Tests
 {
 	public class ProtocolTests
 	{

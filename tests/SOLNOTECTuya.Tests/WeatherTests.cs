@@ -4,7 +4,7 @@
 using SOLNOTEC.BaseClass;
 using Xunit;
 
-namespace SOLNOTECTuya.Tests
+namespace SOLNOTEC.Tests
 {
 	public class WeatherTests
 	{
