@@ -117,5 +117,75 @@ namespace SOLNOTEC.Tests
 				Assert.Empty(tuya.covers);
 			}
 		}
+
+		[Fact]
+		public void connectionRefusesUntilReadyAndAfterDispose()
+		{
+			var connection = new TuyaConnection("bf01", cKey, "3.3");
+			Assert.False(connection.control(new JObject { { "1", "opened" } }));
+			Assert.False(connection.refresh());
+			connection.Dispose();
+			Assert.False(connection.Link("127.0.0.1"));
+		}
+
+		[Fact]
+		public void connectionKeepsItsLinkAndComesBackAfterADrop()
+		{
+			var device = new TuyaDevice("bf01", cKey, "3.3", 0);
+			device.Start();
+			using (var connection = new TuyaConnection("bf01", cKey, "3.3"))
+			{
+				var ready = new ConcurrentQueue<bool>();
+				connection.port = device.port;
+				connection.onReady = ready.Enqueue;
+				connection.Link("127.0.0.1");
+				Assert.True(Wait.until(() => connection.isReady, 10));
+				Assert.True(connection.Link("127.0.0.1"));
+				Assert.False(Wait.until(() => ready.Count > 1, 1));
+
+				device.Dispose();
+				Assert.True(Wait.until(() => ready.Count == 2 && !connection.isReady, 5));
+				using (var again = new TuyaDevice("bf01", cKey, "3.3", device.port))
+				{
+					again.Start();
+					Assert.True(Wait.until(() => connection.isReady, 40));
+					Assert.Equal(new[] { true, false, true }, ready);
+				}
+			}
+		}
+
+		[Fact]
+		public void relinkReconcilesTheList()
+		{
+			using (var first = new TuyaDevice("bf01abcd", cKey, "3.3", 0))
+			using (var second = new TuyaDevice("bf01abcd", cKey, "3.3", 0))
+			using (var other = new TuyaDevice("bf02", cKey, "3.3", 0))
+			using (var tuya = new SOLNOTECTuya())
+			{
+				first.Start(); second.Start(); other.Start();
+				tuya.Link(TuyaDeviceInfo.parse("bf01abcd: " + cKey + " 3.3 127.0.0.1:" + first.port + "\nbf02: " + cKey + " 3.3 127.0.0.1:" + other.port));
+				var cover = tuya.covers.Single(c => c.ID == "bf01abcd");
+				Assert.Equal("Tuya ABCD", cover.Name);
+
+				first.Dispose();
+				tuya.Link(TuyaDeviceInfo.parse("bf01abcd: " + cKey + " 3.3 127.0.0.1:" + second.port));
+				Assert.Same(cover, Assert.Single(tuya.covers));
+				// Writes are refused until the new session is ready, which no report tells apart.
+				Assert.True(Wait.until(() => { cover.setOpen(); return cover.isMoving; }, 5));
+				Assert.True(Wait.until(() => cover.state == SOLNOTECMoveState.opened, 10));
+			}
+		}
+
+		[Fact]
+		public void linkAfterDisposeReturnsAtOnce()
+		{
+			var tuya = new SOLNOTECTuya();
+			var begun = false;
+			tuya.onBegin = () => begun = true;
+			tuya.Dispose();
+			tuya.Link(TuyaDeviceInfo.parse("bf01: " + cKey + " 3.3 127.0.0.1:1"));
+			Assert.False(begun);
+			Assert.Empty(tuya.covers);
+		}
 	}
 }
