@@ -31,7 +31,6 @@ namespace SOLNOTECTuyaExample
 			{
 				debug.Start();
 				tuya.onConsole = debug.Log;
-				tuya.onException = (where, e) => debug.Log(where + ": " + e.Message);
 				tuya.onAdd = d => Console.WriteLine("add: " + d);
 				tuya.onUpdate = d => Console.WriteLine("update: " + d);
 				tuya.onError = e => Console.WriteLine("error: " + e);
