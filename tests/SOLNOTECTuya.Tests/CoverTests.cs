@@ -14,9 +14,9 @@ namespace SOLNOTEC.Tests
 		private readonly List<string> sent = new List<string>();
 		private bool accept = true;
 
-		private TuyaCover cover(int controlDp = 1)
+		private TuyaCover cover()
 		{
-			return new TuyaCover("bf01", "Hall", "127.0.0.1", controlDp, d => { sent.Add(d.ToString(Newtonsoft.Json.Formatting.None)); return accept; });
+			return new TuyaCover("bf01", "Hall", "127.0.0.1", 1, d => { sent.Add(d.ToString(Newtonsoft.Json.Formatting.None)); return accept; });
 		}
 
 		[Theory]
