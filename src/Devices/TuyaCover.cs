@@ -99,7 +99,7 @@ namespace SOLNOTEC.Devices
                 if (ctl.Type != JTokenType.String) return false;
                 var s = ((string)ctl).ToLowerInvariant();
                 // The numeric strings 1, 2 and 3 are accepted alongside the words.
-                return s == "opened" || s == "fine" || s == "closed" || s == "reversed" || s == "reversed_close" || s == "opening" || s == "1" || s == "2" || s == "3";
+                return s == "opened" || s == "fine" || s == "closed" || s == "reversed" || s == "reversed_close" || s == "invert_open" || s == "invert_closed" || s == "invert_stop" || s == "opening" || s == "1" || s == "2" || s == "3";
             }
             // With controlDp 1 and no key 1, key 3 is tried and then key 2; 55 makes it a cover,
             // while 150 or a missing number does not.

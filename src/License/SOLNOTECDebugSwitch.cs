@@ -178,9 +178,8 @@ namespace SOLNOTEC.License
 
 				CrestronConsole.PrintLine(module + " " + driverVersion + " Log switch became " + (b ? "on" : "off"));
 				isOn										= b;
-				// Only turning on acts on the logger. Turning off changes isOn and notifies, and
-				// the logger runs on until Dispose.
 				if (b) startLogging();
+				else Logger.Stop();
 				f = b; // Can't send OnChanged inside the lock
 			}
 			onChanged?.Invoke(f);

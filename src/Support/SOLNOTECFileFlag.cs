@@ -1,7 +1,7 @@
 /*
  * A flag held by the presence of a file: isSet is true while a file called name exists in folder.
- * Start reads it and then checks every second, calling onChanged on each change. A relative folder
- * is taken under the program's current directory.
+ * Start counts a file present then as a change, and then checks every second, calling onChanged on
+ * each change. A relative folder is taken under the program's current directory.
  */
 using System;
 using System.IO;
@@ -29,7 +29,7 @@ namespace SOLNOTEC.Support
 
 		public void Start()
 		{
-			lastSet = isSet;
+			check();
 			timer = new SOLNOTECTimer(check, 1, true, false);
 		}
 

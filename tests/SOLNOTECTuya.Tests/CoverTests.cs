@@ -21,6 +21,9 @@ namespace SOLNOTEC.Tests
 
 		[Theory]
 		[InlineData("{\"1\":\"Reversed_Close\"}", 1, true)]
+		[InlineData("{\"1\":\"invert_open\"}", 1, true)]
+		[InlineData("{\"1\":\"invert_closed\"}", 1, true)]
+		[InlineData("{\"1\":\"invert_stop\",\"2\":50,\"3\":50}", 1, true)]
 		[InlineData("{\"1\":\"open\"}", 1, false)]
 		[InlineData("{\"1\":1,\"3\":50}", 1, false)]
 		[InlineData("{\"3\":150,\"2\":50}", 1, false)]

@@ -43,25 +43,55 @@ namespace SOLNOTEC.Tests
 			Assert.Equal(new[] { "early" }, shown);
 		}
 
+		private static readonly string flag = Path.Combine("ConfigFolder", typeof(DebugSwitchTests).Assembly.GetName().Name);
+
 		[Fact]
 		public void flagFileSwitchesOnAndOff()
 		{
 			var changes = new List<bool>();
-			var flag = Path.Combine("ConfigFolder", typeof(DebugSwitchTests).Assembly.GetName().Name);
+			var shown = new List<string>();
 			Directory.CreateDirectory("ConfigFolder");
 			File.Delete(flag);
 			using (var sw = new SOLNOTECDebugSwitch(typeof(DebugSwitchTests).Assembly, "Tuya", false))
 			{
 				sw.onChanged = changes.Add;
+				sw.Logger.displayMessage = shown.Add;
 				sw.Start();
 				Assert.False(sw.isOn);
 
 				File.WriteAllText(flag, "");
 				Assert.True(Wait.until(() => sw.isOn, 5));
+				sw.Log("on");
 				File.Delete(flag);
 				Assert.True(Wait.until(() => !sw.isOn, 5));
+				sw.Log("off");
+				File.WriteAllText(flag, "");
+				Assert.True(Wait.until(() => sw.isOn, 5));
+				sw.Log("on again");
 			}
-			Assert.Equal(new[] { true, false }, changes);
+			File.Delete(flag);
+			Assert.Equal(new[] { true, false, true }, changes);
+			Assert.Equal(new[] { "on", "on again" }, shown);
+		}
+
+		[Fact]
+		public void flagFilePresentAtStartTurnsOn()
+		{
+			var changes = new List<bool>();
+			var shown = new List<string>();
+			Directory.CreateDirectory("ConfigFolder");
+			File.WriteAllText(flag, "");
+			using (var sw = new SOLNOTECDebugSwitch(typeof(DebugSwitchTests).Assembly, "Tuya", false))
+			{
+				sw.onChanged = changes.Add;
+				sw.Logger.displayMessage = shown.Add;
+				sw.Start();
+				Assert.True(sw.isOn);
+				sw.Log("started");
+			}
+			File.Delete(flag);
+			Assert.Equal(new[] { true }, changes);
+			Assert.Equal(new[] { "started" }, shown);
 		}
 
 		[Fact]
