@@ -5,7 +5,7 @@
  * TuyaCover that is created only when the first data-point report passes the cover check. Session
  * callbacks run through commDps, commError and commReady, read and change links under mLock, and
  * raise caller callbacks outside it. Dispose sets mClose and empties both tables, after which Link
- * returns at once.
+ * returns at once, and a Link already under way adds no sessions.
  */
 using System;
 using System.Collections.Generic;
@@ -130,6 +130,11 @@ namespace SOLNOTEC.Devices
 
 				lock (mLock)
 				{
+					// A Dispose that ran after the check above has emptied the tables; nothing is
+					// added back to them.
+					if (mClose)
+						deviceInfo.Clear();
+
 					// Ids missing from the new list are dropped here, but their sessions are
 					// disposed only after the lock is released.
 					foreach (var id in mConnections.Keys.ToList())
