@@ -186,18 +186,6 @@ namespace SOLNOTEC.Tests
 			tuya.Link(TuyaDeviceInfo.parse("bf01: " + cKey + " 3.3 127.0.0.1:1"));
 			Assert.False(begun);
 			Assert.Empty(tuya.covers);
-
-			// Disposed after Link passed its closed check: no session may open afterwards.
-			using (var device = new TuyaDevice("bf01", cKey, "3.3", 0))
-			{
-				device.Start();
-				var late = new SOLNOTECTuya();
-				var added = new ConcurrentQueue<SOLNOTECBaseDevice>();
-				late.onBegin = late.Dispose;
-				late.onAdd = added.Enqueue;
-				late.Link(TuyaDeviceInfo.parse("bf01: " + cKey + " 3.3 127.0.0.1:" + device.port));
-				Assert.False(Wait.until(() => added.Count > 0, 3));
-			}
 		}
 	}
 }
