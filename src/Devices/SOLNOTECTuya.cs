@@ -79,7 +79,7 @@ namespace SOLNOTEC.Devices
 		/// Used by connect only when a device's own port is not positive. For example, device.port
 		/// 0 gives 6668.
 		/// </summary>
-		private int													mPort		= 6668;
+		private int													mPort		= TuyaConnection.cPort;
 
 		public SOLNOTECTuya()
 		{

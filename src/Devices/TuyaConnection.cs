@@ -200,12 +200,12 @@ namespace SOLNOTEC.Devices
                 {
                     // Form without a session: devId, uid and t as a string, with the data points
                     // beside them.
-                    bytes = protocol.encode(7, ++sequence, ((new JObject { { "devId", deviceId }, { "uid", deviceId }, { "t", time.ToString() }, { "dps", dps } })).ToString(Formatting.None));
+                    bytes = protocol.encode(TuyaMessage.cControl, ++sequence, ((new JObject { { "devId", deviceId }, { "uid", deviceId }, { "t", time.ToString() }, { "dps", dps } })).ToString(Formatting.None));
                 }
                 else
                 {
                     // Session form: protocol 5, t as a number, data points nested under data.
-                    bytes = protocol.encode(13, ++sequence, ((new JObject { { "protocol", 5 }, { "t", time }, { "data", new JObject { { "dps", dps } } } })).ToString(Formatting.None));
+                    bytes = protocol.encode(TuyaMessage.cControlNew, ++sequence, ((new JObject { { "protocol", 5 }, { "t", time }, { "data", new JObject { { "dps", dps } } } })).ToString(Formatting.None));
                 }
                 link = tcp;
             }
@@ -327,12 +327,12 @@ namespace SOLNOTEC.Devices
                 string time = System.DateTimeOffset.UtcNow.ToUnixTimeSeconds().ToString();
                 if (protocol.needsSession == false)
                 {
-                    bytes = protocol.encode(10, ++sequence, ((new JObject { { "gwId", deviceId }, { "devId", deviceId }, { "uid", deviceId }, { "t", time } })).ToString(Formatting.None));
+                    bytes = protocol.encode(TuyaMessage.cQuery, ++sequence, ((new JObject { { "gwId", deviceId }, { "devId", deviceId }, { "uid", deviceId }, { "t", time } })).ToString(Formatting.None));
                 }
                 else
                 {
                     // The session form of the status query carries an empty JSON object.
-                    bytes = protocol.encode(16, ++sequence, "{}");
+                    bytes = protocol.encode(TuyaMessage.cQueryNew, ++sequence, "{}");
                 }
             }
             // The send result is ignored; a missing reply is caught by the answer wait in
@@ -410,15 +410,15 @@ namespace SOLNOTEC.Devices
             onConsole?.Invoke(string.Format("TuyaConnection Frame ({0}): 0x{1:X2} return=0x{2:X4} {3} bytes", deviceId, msg.command, msg.returnCode, msg.payload.Length));
             Interlocked.Exchange(ref lastRxTicks, DateTime.UtcNow.Ticks);
             // The session reply is handed to negotiateSession and does not count as an answer.
-            if (msg.command == 4) { sessionReply = msg; sessionSignal.Set(); return; }   // Session reply
-            if (msg.command == 9) { answered = true; return; }                          // Keep-alive answer
+            if (msg.command == TuyaMessage.cSessionReply) { sessionReply = msg; sessionSignal.Set(); return; }   // Session reply
+            if (msg.command == TuyaMessage.cHeartbeat) { answered = true; return; }                          // Keep-alive answer
             // Payloads that are not JSON are either undecodable frames or bare acknowledgements.
             if (msg.payload.Length == 0 || msg.payload[0] != (byte)'{')
             {
                 if (msg.undecoded == true || msg.returnCode != 0) { return; } // Undecodable: keep stream
                 // A clean reply without JSON to a query or a write still counts as an answer for
                 // the probe.
-                if (msg.command == 10 || msg.command == 16 || msg.command == 7 || msg.command == 13) answered = true;   // ACK
+                if (msg.command == TuyaMessage.cQuery || msg.command == TuyaMessage.cQueryNew || msg.command == TuyaMessage.cControl || msg.command == TuyaMessage.cControlNew) answered = true;   // ACK
                 return;
             }
             try
@@ -467,7 +467,7 @@ namespace SOLNOTEC.Devices
             byte[] bytes;
             lock (sync)
             {
-                bytes = protocol.encode(9, ++sequence, ((new JObject { { "gwId", deviceId }, { "devId", deviceId } })).ToString(Formatting.None));
+                bytes = protocol.encode(TuyaMessage.cHeartbeat, ++sequence, ((new JObject { { "gwId", deviceId }, { "devId", deviceId } })).ToString(Formatting.None));
             }
             link.TxSend(bytes);   // Error (closed socket) walks into Disconnect
         }

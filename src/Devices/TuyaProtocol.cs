@@ -332,7 +332,7 @@ namespace SOLNOTEC.Devices
 		// The key of the discovery broadcasts (placeholder).
 		private readonly static byte[] broadcastKey = new byte[16];
 		// Commands sent without the version prefix.
-		private readonly static HashSet<int> noPrefix = new HashSet<int> { 10, 16, 18, 9, 3, 4, 5, 64 };
+		private readonly static HashSet<int> noPrefix = new HashSet<int> { TuyaMessage.cQuery, TuyaMessage.cQueryNew, TuyaMessage.cUpdateDps, TuyaMessage.cHeartbeat, TuyaMessage.cSessionStart, TuyaMessage.cSessionReply, TuyaMessage.cSessionFinish, TuyaMessage.cLanExtStream };
 
 		public string version 
 		{ 
@@ -471,7 +471,7 @@ namespace SOLNOTEC.Devices
 
 		private static List<byte> frame(uint seq, int command, int length)
 		{
-			return new List<byte>{ 0, 0, 85, 170 } // Header
+			return new List<byte>{ 0x00, 0x00, 0x55, 0xAA } // Header
 				.Concat(be(seq)) // Sequence 
 				.Concat(be((uint)command)) // Command
 				.Concat(be((uint)length)).ToList(); // Total frame length
@@ -492,7 +492,7 @@ namespace SOLNOTEC.Devices
 		private byte[] dataSig(int command)
 		{
 			// While sessionKey is null, every message uses the local key.
-			return command == 3 || command == 4 || command == 5 || sessionKey == null ? localKey : sessionKey;
+			return command == TuyaMessage.cSessionStart || command == TuyaMessage.cSessionReply || command == TuyaMessage.cSessionFinish || sessionKey == null ? localKey : sessionKey;
 		}
 
 		// Step one of the session key negotiation: send a fresh client nonce.
@@ -573,7 +573,7 @@ namespace SOLNOTEC.Devices
 
 					// A 55AA frame goes to the 3.4 decoder only when this session is 3.4; any
 					// other version reads it as 3.3. Frames that fail their checks are dropped.
-					var package = version == TuyaProtocol.cV34 ? decodeType34(message, length) : decodeType33(message, length);
+					var package = version == cV34 ? decodeType34(message, length) : decodeType33(message, length);
 					if (package != null) packages.Add(package);
 				}
 				else if (start == 0x00006699)
@@ -788,7 +788,7 @@ namespace SOLNOTEC.Devices
 			for (var i = 1; i + 4 <= b.Length; i++)
 			{
 				var marker = read32(b, i);
-				if (marker == 21930u || marker == 26265u) return i; // 0x000055AA, or 0x00006699 in 3.5
+				if (marker == 0x000055AAu || marker == 0x00006699u) return i; // 0x00006699 marks 3.5 frames
 			}
 			return -1;
 		}
