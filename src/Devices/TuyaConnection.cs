@@ -112,16 +112,16 @@ namespace SOLNOTEC.Devices
 
         public string id => deviceId;
         public string address => currentAddress;
-        private void setAddress(string b)
+        private void setAddress(string value)
         {
-            this.currentAddress = b;
+            this.currentAddress = value;
         }
 
         public string version => protocol.version;
         public bool isReady => ready;
-        private void setReady(bool b)
+        private void setReady(bool value)
         {
-            this.ready = b;
+            this.ready = value;
         }
 
         public bool keyIsValid => protocol.keyIsValid;
@@ -351,7 +351,7 @@ namespace SOLNOTEC.Devices
             var nxt = versionPinned ? cur : TuyaProtocol.versions[(Array.IndexOf(TuyaProtocol.versions, cur) + 1) % TuyaProtocol.versions.Length];
             // Wrapping back to the first version means every version has been tried once, and that
             // is treated like a pinned failure.
-            var identified = versionPinned || nxt == TuyaProtocol.versions[0];
+            var exhausted = versionPinned || nxt == TuyaProtocol.versions[0];
             this.onConsole?.Invoke("TuyaConnection (" + deviceId + " did not respond as " + cur + ", next " + nxt);
             var raise = false;
             lock (sync)
@@ -361,10 +361,10 @@ namespace SOLNOTEC.Devices
                 // speaks the next version.
                 if (nxt != cur) protocol = new TuyaProtocol(localKey, nxt);
                 // raise is true only for the first such failure since the last ready link.
-                if (identified == true && errorRaised == false) { raise = errorRaised = true; }
+                if (exhausted == true && errorRaised == false) { raise = errorRaised = true; }
             }
             // 30 s after a full cycle or a pinned failure, 2 s between versions.
-            closeAndReconnect(link, identified == true ? 30 : 2);
+            closeAndReconnect(link, exhausted == true ? 30 : 2);
             if (raise) onError?.Invoke("Tuya " + deviceId + " at " + address + " did not respond as " + (versionPinned ? cur : string.Join(", ", TuyaProtocol.versions)) + "; power cycle came after correcting an address which was responding from a prior power cycle.");
         }
 
@@ -474,7 +474,7 @@ namespace SOLNOTEC.Devices
 
         /// <summary>Tear this link down and schedule the reconnect after the given seconds. Superseded
         /// connections are no-ops, so an orphaned link can never reconnect underneath a newer one.</summary>
-        private void closeAndReconnect(SOLNOTECTcp link, int d)
+        private void closeAndReconnect(SOLNOTECTcp link, int seconds)
         {
             onConsole?.Invoke("TuyaConnection Error(" + deviceId);
             // The reconnect timer's closure retries this address.
@@ -488,9 +488,9 @@ namespace SOLNOTEC.Devices
                 // Clearing tcp first turns every later callback of this link into a no-op before
                 // it is disconnected.
                 tcp = null;
-                // Replaces any pending reconnect; the timer calls Link once after d seconds, and
+                // Replaces any pending reconnect; the timer calls Link once after that many seconds, and
                 // because tcp is null Link builds a fresh connection.
-                reconnectTimer?.Dispose(); reconnectTimer = new SOLNOTECTimer(() => Link(reconnectAddress), d, false, false);
+                reconnectTimer?.Dispose(); reconnectTimer = new SOLNOTECTimer(() => Link(reconnectAddress), seconds, false, false);
             }
             stopKeepAlive();
             // Disconnect runs on a pool thread, so the caller, possibly a callback of this same

@@ -92,8 +92,8 @@ namespace SOLNOTEC.Devices
         public static bool isCover(JObject dps, int controlDp)
         {
             // A non-positive controlDp falls back to 1, as in the constructor.
-            var num = controlDp > 0 ? controlDp : 1;
-            if (dps?[(num).ToString()] is JToken ctl)
+            var dp = controlDp > 0 ? controlDp : 1;
+            if (dps?[dp.ToString()] is JToken ctl)
             {
                 // A control value that is present but not a string rules the report out.
                 if (ctl.Type != JTokenType.String) return false;
@@ -103,7 +103,7 @@ namespace SOLNOTEC.Devices
             }
             // With controlDp 1 and no key 1, key 3 is tried and then key 2; 55 makes it a cover,
             // while 150 or a missing number does not.
-            var status = readNumber(dps?[(num + 2).ToString()]) ?? readNumber(dps?[(num + 1).ToString()]);
+            var status = readNumber(dps?[(dp + 2).ToString()]) ?? readNumber(dps?[(dp + 1).ToString()]);
             return status != null && status >= 0 && status <= 100;
         }
 
@@ -200,16 +200,16 @@ namespace SOLNOTEC.Devices
 
         /// <summary>Invert the polarity locally (displayed position only), never a device write. When
         /// the cover is at rest the last known position is shown again under the new polarity.</summary>
-        private void applyReverse(bool b)
+        private void applyReverse(bool value)
         {
-            onConsole?.Invoke(string.Format(("TuyaCover setReverse({0}): {1}"), (ID), (b)));
+            onConsole?.Invoke(string.Format(("TuyaCover setReverse({0}): {1}"), (ID), (value)));
             bool changed;
             lock (sync)
             {
                 // Only a real change with a known device position and no motion redraws; during a
                 // motion the next report applies the new polarity.
-                changed = b != isReversed && lastDevicePosition != null && isMoving == false;
-                isReversed = b;
+                changed = value != isReversed && lastDevicePosition != null && isMoving == false;
+                isReversed = value;
                 if (changed)
                 {
                     // A device at 30 that becomes reversed is shown as 70 and settled from there.
@@ -222,11 +222,11 @@ namespace SOLNOTEC.Devices
         }
 
         /// <summary>Adopt the wire words of a device that names a different vocabulary.</summary>
-        private void adoptWords(string b)
+        private void adoptWords(string word)
         {
             // Only the reversed and invert families switch words; opened, closed and fine leave
             // them as they are, so setWords is the only way back to the defaults.
-            var s = b.ToLowerInvariant();
+            var s = word.ToLowerInvariant();
             if (s == "reversed" || s == "reversed_close")
             {
                 openWord = "reversed"; closeWord = "reversed_close"; stopWord = "fine";
@@ -261,22 +261,22 @@ namespace SOLNOTEC.Devices
 
         /// <summary>Arm the motion window: when it runs out without a settling report, the motion
         /// is settled anyway. Every report re-arms it.</summary>
-        private void armMotionWindow(double s)
+        private void armMotionWindow(double seconds)
         {
-            onConsole?.Invoke(string.Format(("TuyaCover ArmMotionWindow({0}): {1}"), (ID), (s)));
+            onConsole?.Invoke(string.Format(("TuyaCover ArmMotionWindow({0}): {1}"), (ID), (seconds)));
             motionTimer?.Dispose();
-            // Fires once after s seconds, and onMotionTimeout then settles under the lock.
-            motionTimer = new SOLNOTECTimer(onMotionTimeout, s, false, false);
+            // Fires once after the given seconds, and onMotionTimeout then settles under the lock.
+            motionTimer = new SOLNOTECTimer(onMotionTimeout, seconds, false, false);
         }
 
-        private static double? readNumber(JToken b)
+        private static double? readNumber(JToken token)
         {
-            if (b == null) return default;
+            if (token == null) return default;
             // Numbers, and numeric strings parsed with the invariant culture, are read; anything
             // else counts as absent.
-            if (b.Type == JTokenType.Integer || b.Type == JTokenType.Float) return b.ToObject<double>();
+            if (token.Type == JTokenType.Integer || token.Type == JTokenType.Float) return token.ToObject<double>();
             double d;
-            if (b.Type == JTokenType.String && double.TryParse((string)b, NumberStyles.Float, CultureInfo.InvariantCulture, out d)) return d;
+            if (token.Type == JTokenType.String && double.TryParse((string)token, NumberStyles.Float, CultureInfo.InvariantCulture, out d)) return d;
             return default;
         }
 
@@ -313,21 +313,21 @@ namespace SOLNOTEC.Devices
             startMotion(value);
         }
 
-        private void sendCommand(double b, string d)
+        private void sendCommand(double value, string word)
         {
-            if (send(new JObject { { ((controlDp).ToString()), d } }) == false) return;
-            startMotion(b);
+            if (send(new JObject { { ((controlDp).ToString()), word } }) == false) return;
+            startMotion(value);
         }
 
-        private void startMotion(double b)
+        private void startMotion(double value)
         {
             lock (sync)
             {
-                target = b;
+                target = value;
                 // The state is left unchanged when position is known and already within 0.005 of
                 // the target; without a position, a target of 1 counts as opening and 0 as
                 // closing.
-                if (Math.Abs(position - b) > 0.005 || hasPosition == false) state = b > position || (hasPosition == false && b >= 1) ? SOLNOTECMoveState.opening : SOLNOTECMoveState.closing;
+                if (Math.Abs(position - value) > 0.005 || hasPosition == false) state = value > position || (hasPosition == false && value >= 1) ? SOLNOTECMoveState.opening : SOLNOTECMoveState.closing;
                 isOn = state == SOLNOTECMoveState.closed || state == SOLNOTECMoveState.closing;
                 // 120 s when positions report back, 20 s when the move can only be assumed; each
                 // report replaces this with a 4 s window.

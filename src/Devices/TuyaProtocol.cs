@@ -420,7 +420,7 @@ namespace SOLNOTEC.Devices
 			if (!noPrefix.Contains(com)) body.AddRange(prefix(cV34));
 			body.AddRange(data);
 
-			var key     = dataSig(com);
+			var key     = keyFor(com);
 			// PKCS7 padding rounds up to whole blocks: a 15-byte prefix and a 20-byte payload make
 			// 35 bytes, sealed to 48.
 			var cipher  = encrypt(key, body.ToArray(), true);
@@ -457,7 +457,7 @@ namespace SOLNOTEC.Devices
 			aad.AddRange(be((uint)com));
 			aad.AddRange(be((uint)(12 + body.Count + 16)));
 
-			var cipher  = SOLNOTECAesGcm.encrypt(dataSig(com), nonce, body.ToArray(), aad.ToArray());
+			var cipher  = SOLNOTECAesGcm.encrypt(keyFor(com), nonce, body.ToArray(), aad.ToArray());
 			var message = new List<byte>();
 			// The 3.5 frame opens and closes with markers of its own; decode tells the layouts
 			// apart by the opening one.
@@ -489,7 +489,7 @@ namespace SOLNOTEC.Devices
 
 		// The key for a message: the session key once agreed, but the local key
 		// for the session messages (three, four and five) in all cases.
-		private byte[] dataSig(int command)
+		private byte[] keyFor(int command)
 		{
 			// While sessionKey is null, every message uses the local key.
 			return command == TuyaMessage.cSessionStart || command == TuyaMessage.cSessionReply || command == TuyaMessage.cSessionFinish || sessionKey == null ? localKey : sessionKey;
@@ -503,7 +503,7 @@ namespace SOLNOTEC.Devices
 			// A new start drops any earlier session key, so until sessionAnswer succeeds every
 			// message goes out under the local key.
 			clientNonce = new byte[16];
-			using (var d = System.Security.Cryptography.RandomNumberGenerator.Create()) d.GetBytes(clientNonce);
+			using (var rng = System.Security.Cryptography.RandomNumberGenerator.Create()) rng.GetBytes(clientNonce);
 			return encode(TuyaMessage.cSessionStart, seq, clientNonce);
 		}
 
@@ -658,7 +658,7 @@ namespace SOLNOTEC.Devices
 
 			// Chosen by command as in encodeV34, so handshake replies are checked with the local
 			// key.
-			var key = dataSig(message.command);
+			var key = keyFor(message.command);
 			using (var hmac = new System.Security.Cryptography.HMACSHA256(key))
 			{
 				var mac = hmac.ComputeHash(packet, 0, macAt);
@@ -699,7 +699,7 @@ namespace SOLNOTEC.Devices
 			var nonce  = new byte[12]; Buffer.BlockCopy(packet, 18, nonce, 0, 12);
 			var data   = new byte[length - 12]; Buffer.BlockCopy(packet, 30, data, 0, data.Length);
 
-			var plain = SOLNOTECAesGcm.decrypt(dataSig(message.command), nonce, data, header);
+			var plain = SOLNOTECAesGcm.decrypt(keyFor(message.command), nonce, data, header);
 			// A frame that fails AES-GCM decryption gives null and is dropped.
 			if (plain == null) return null;
 
@@ -758,14 +758,14 @@ namespace SOLNOTEC.Devices
 		}
 
 		// Most Tuya traffic is AES in ECB mode with PKCS7 padding.
-		private static byte[] encrypt(byte[] key, byte[] data, bool sth)
+		private static byte[] encrypt(byte[] key, byte[] data, bool encrypting)
 		{
 			using (var a = System.Security.Cryptography.Aes.Create())
 			{
 				a.Mode    = System.Security.Cryptography.CipherMode.ECB;
 				a.Padding = System.Security.Cryptography.PaddingMode.PKCS7;
 				a.Key     = key;
-				using (var t = sth ? a.CreateEncryptor() : a.CreateDecryptor()) return t.TransformFinalBlock(data, 0, data.Length);
+				using (var t = encrypting ? a.CreateEncryptor() : a.CreateDecryptor()) return t.TransformFinalBlock(data, 0, data.Length);
 			}
 		}
 

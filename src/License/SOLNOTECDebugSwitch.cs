@@ -128,7 +128,7 @@ namespace SOLNOTEC.License
 			logAlways												= new SOLNOTECPolling
 			{
 				lowPriority												= false,
-				onException												= GuardManagerError,
+				onException												= PollError,
 				onTimedout												= CheckAlsoOn
 			};
 			// Polls CheckAlsoOn with interval 30. The direct call after it applies the current
@@ -204,7 +204,7 @@ namespace SOLNOTEC.License
 			Changed();
 		}	
 
-		private void GuardManagerError(string message, Exception ex)
+		private void PollError(string message, Exception ex)
 		{
 			onException?.Invoke(message, ex);
 		}
