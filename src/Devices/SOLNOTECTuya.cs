@@ -302,9 +302,7 @@ namespace SOLNOTEC.Devices
 					return;
 				var obj							= JObject.Parse(decrypted);
 				// gwId is preferred and devId is the fallback.
-				var gwIdToken					= obj["gwId"] ?? obj["devId"];
-
-				var devId						= (string)gwIdToken ?? string.Empty;
+				var devId						= (string)(obj["gwId"] ?? obj["devId"]) ?? string.Empty;
 				var ip							= (string)obj["ip"] ?? string.Empty;
 				// When the payload has no ip, the sender's address is used.
 				if (ip.Length == 0)

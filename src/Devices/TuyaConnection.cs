@@ -200,12 +200,12 @@ namespace SOLNOTEC.Devices
                 {
                     // Form without a session: devId, uid and t as a string, with the data points
                     // beside them.
-                    bytes = protocol.encode(TuyaMessage.cControl, ++sequence, ((new JObject { { "devId", deviceId }, { "uid", deviceId }, { "t", time.ToString() }, { "dps", dps } })).ToString(Formatting.None));
+                    bytes = protocol.encode(TuyaMessage.cControl, ++sequence, new JObject { { "devId", deviceId }, { "uid", deviceId }, { "t", time.ToString() }, { "dps", dps } }.ToString(Formatting.None));
                 }
                 else
                 {
                     // Session form: protocol 5, t as a number, data points nested under data.
-                    bytes = protocol.encode(TuyaMessage.cControlNew, ++sequence, ((new JObject { { "protocol", 5 }, { "t", time }, { "data", new JObject { { "dps", dps } } } })).ToString(Formatting.None));
+                    bytes = protocol.encode(TuyaMessage.cControlNew, ++sequence, new JObject { { "protocol", 5 }, { "t", time }, { "data", new JObject { { "dps", dps } } } }.ToString(Formatting.None));
                 }
                 link = tcp;
             }
@@ -327,7 +327,7 @@ namespace SOLNOTEC.Devices
                 string time = System.DateTimeOffset.UtcNow.ToUnixTimeSeconds().ToString();
                 if (protocol.needsSession == false)
                 {
-                    bytes = protocol.encode(TuyaMessage.cQuery, ++sequence, ((new JObject { { "gwId", deviceId }, { "devId", deviceId }, { "uid", deviceId }, { "t", time } })).ToString(Formatting.None));
+                    bytes = protocol.encode(TuyaMessage.cQuery, ++sequence, new JObject { { "gwId", deviceId }, { "devId", deviceId }, { "uid", deviceId }, { "t", time } }.ToString(Formatting.None));
                 }
                 else
                 {
@@ -413,7 +413,7 @@ namespace SOLNOTEC.Devices
             if (msg.command == TuyaMessage.cSessionReply) { sessionReply = msg; sessionSignal.Set(); return; }   // Session reply
             if (msg.command == TuyaMessage.cHeartbeat) { answered = true; return; }                          // Keep-alive answer
             // Payloads that are not JSON are either undecodable frames or bare acknowledgements.
-            if (msg.payload.Length == 0 || msg.payload[0] != (byte)'{')
+            if (msg.payload.Length == 0 || msg.payload[0] != '{')
             {
                 if (msg.undecoded == true || msg.returnCode != 0) { return; } // Undecodable: keep stream
                 // A clean reply without JSON to a query or a write still counts as an answer for
@@ -467,7 +467,7 @@ namespace SOLNOTEC.Devices
             byte[] bytes;
             lock (sync)
             {
-                bytes = protocol.encode(TuyaMessage.cHeartbeat, ++sequence, ((new JObject { { "gwId", deviceId }, { "devId", deviceId } })).ToString(Formatting.None));
+                bytes = protocol.encode(TuyaMessage.cHeartbeat, ++sequence, new JObject { { "gwId", deviceId }, { "devId", deviceId } }.ToString(Formatting.None));
             }
             link.TxSend(bytes);   // Error (closed socket) walks into Disconnect
         }

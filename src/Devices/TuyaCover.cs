@@ -110,7 +110,7 @@ namespace SOLNOTEC.Devices
         /// <summary>Feed one decoded report in (read thread).</summary>
         public void update(JObject dps)
         {
-            onConsole?.Invoke("TuyaCover update(" + (ID));
+            onConsole?.Invoke("TuyaCover update(" + ID);
             if (dps == null) return;
             lock (sync)
             {
@@ -162,7 +162,7 @@ namespace SOLNOTEC.Devices
         /// restores the defaults.</summary>
         public void setWords(string kind)
         {
-            onConsole?.Invoke("TuyaCover setWords(" + (ID) + ", " + (kind));
+            onConsole?.Invoke("TuyaCover setWords(" + ID + ", " + kind);
             lock (sync)
             {
                 // Both named kinds go through adoptWords, so the word families are defined in one
@@ -186,7 +186,7 @@ namespace SOLNOTEC.Devices
         /// carries the position.</summary>
         public void setControlDp(int dp)
         {
-            onConsole?.Invoke(string.Format(("TuyaCover setControlDp({0}): {1}"), (ID), (dp)));
+            onConsole?.Invoke(string.Format("TuyaCover setControlDp({0}): {1}", ID, dp));
             lock (sync)
             {
                 var newDp = dp > 0 ? dp : 1;
@@ -202,7 +202,7 @@ namespace SOLNOTEC.Devices
         /// the cover is at rest the last known position is shown again under the new polarity.</summary>
         private void applyReverse(bool value)
         {
-            onConsole?.Invoke(string.Format(("TuyaCover setReverse({0}): {1}"), (ID), (value)));
+            onConsole?.Invoke(string.Format("TuyaCover setReverse({0}): {1}", ID, value));
             bool changed;
             lock (sync)
             {
@@ -241,7 +241,7 @@ namespace SOLNOTEC.Devices
         /// commanded target is taken as reached, or the cover is reported stopped.</summary>
         private void settle()
         {
-            onConsole?.Invoke(string.Format(("TuyaCover SendPosition({0}): {1}"), (ID), (position)));
+            onConsole?.Invoke(string.Format("TuyaCover SendPosition({0}): {1}", ID, position));
             motionTimer?.Dispose(); motionTimer = null;
             var commanded = target;
             target = default;
@@ -263,7 +263,7 @@ namespace SOLNOTEC.Devices
         /// is settled anyway. Every report re-arms it.</summary>
         private void armMotionWindow(double seconds)
         {
-            onConsole?.Invoke(string.Format(("TuyaCover ArmMotionWindow({0}): {1}"), (ID), (seconds)));
+            onConsole?.Invoke(string.Format("TuyaCover ArmMotionWindow({0}): {1}", ID, seconds));
             motionTimer?.Dispose();
             // Fires once after the given seconds, and onMotionTimeout then settles under the lock.
             motionTimer = new SOLNOTECTimer(onMotionTimeout, seconds, false, false);
@@ -280,28 +280,28 @@ namespace SOLNOTEC.Devices
             return default;
         }
 
-        public override string ToString() => string.Format((("Cover(online={0}, {1}, {2}, pos={3}, hasPos={4}, reversed={5}, dp={6}")), (isAvailable), (Name), (state), (position), (hasPosition), (reversed), (controlDp));
+        public override string ToString() => string.Format("Cover(online={0}, {1}, {2}, pos={3}, hasPos={4}, reversed={5}, dp={6}", isAvailable, Name, state, position, hasPosition, reversed, controlDp);
         public override void setOpen()
         {
-            onConsole?.Invoke("TuyaCover Open(" + (ID));
+            onConsole?.Invoke("TuyaCover Open(" + ID);
             sendCommand(1, openWord);
         }
         public override void setClose()
         {
-            onConsole?.Invoke("TuyaCover Close(" + (ID));
+            onConsole?.Invoke("TuyaCover Close(" + ID);
             sendCommand(0, closeWord);
         }
         public override void setStop()
         {
-            onConsole?.Invoke("TuyaCover Stop(" + (ID));
+            onConsole?.Invoke("TuyaCover Stop(" + ID);
             // Clearing the target makes the settle after the 4 s window derive the state from the
             // last position rather than a commanded one.
-            if (send(new JObject { { ((controlDp).ToString()), stopWord } }) == false) return;
+            if (send(new JObject { { controlDp.ToString(), stopWord } }) == false) return;
             lock (sync) { target = default; armMotionWindow(4); }
         }
         public override void setPosition(double value)
         {
-            onConsole?.Invoke(string.Format(("TuyaCover SetPosition({0}): {1}"), (ID), (value)));
+            onConsole?.Invoke(string.Format("TuyaCover SetPosition({0}): {1}", ID, value));
             // Clamped to 0..1 and sent as a whole percent: 0.456 goes out as 46, or as 54 when
             // reversed.
             value = Math.Min(Math.Max(value, 0), 1);
@@ -309,13 +309,13 @@ namespace SOLNOTEC.Devices
             // close below.
             if (hasPosition == false) { if (value >= 0.5) setOpen(); else setClose(); return; }
             var p = (int)Math.Round(value * 100);
-            if (send(new JObject { { ((positionDp).ToString()), isReversed ? 100 - p : p } }) == false) return;
+            if (send(new JObject { { positionDp.ToString(), isReversed ? 100 - p : p } }) == false) return;
             startMotion(value);
         }
 
         private void sendCommand(double value, string word)
         {
-            if (send(new JObject { { ((controlDp).ToString()), word } }) == false) return;
+            if (send(new JObject { { controlDp.ToString(), word } }) == false) return;
             startMotion(value);
         }
 
@@ -338,7 +338,7 @@ namespace SOLNOTEC.Devices
 
         public void Dispose()
         {
-            onConsole?.Invoke("TuyaCover Dispose(" + (ID));
+            onConsole?.Invoke("TuyaCover Dispose(" + ID);
             lock (sync) { motionTimer?.Dispose(); motionTimer = null; }
         }
 
